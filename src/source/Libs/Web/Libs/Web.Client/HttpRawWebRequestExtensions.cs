@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Net;
+using PRILALIN.Web;
 
 namespace System.Net
 {
@@ -42,7 +43,7 @@ namespace System.Net
 
         public static string GetRaw(this HttpWebRequest httpWebRequest)
         {
-            httpWebRequest.Method = HttpMethods.Get;
+            httpWebRequest.Method = HttpMethod.GET;
 
             using (var response = httpWebRequest.Send())
             {
@@ -55,14 +56,14 @@ namespace System.Net
         public static void GetRaw(this HttpWebRequest httpWebRequest, 
             Action<string> successCallback, Action<Exception> errorCallback)
         {
-            httpWebRequest.Method = HttpMethods.Get;
+            httpWebRequest.Method = HttpMethod.GET;
 
             httpWebRequest.SendRaw(successCallback, errorCallback);
         }
 
         public static void PostRaw(this HttpWebRequest httpWebRequest, string content)
         {
-            httpWebRequest.Method = HttpMethods.Post;
+            httpWebRequest.Method = HttpMethod.POST;
 
             httpWebRequest.ContentRaw(content);
 
@@ -75,7 +76,7 @@ namespace System.Net
         public static void PostRaw(this HttpWebRequest httpWebRequest, string content, 
             Action<string> successCallback, Action<Exception> errorCallback)
         {
-            httpWebRequest.Method = HttpMethods.Post;
+            httpWebRequest.Method = HttpMethod.POST;
 
             try
             {
@@ -92,7 +93,7 @@ namespace System.Net
 
         public static void PutRaw(this HttpWebRequest httpWebRequest, string content)
         {
-            httpWebRequest.Method = HttpMethods.Put;
+            httpWebRequest.Method = HttpMethod.PUT;
 
             httpWebRequest.ContentRaw(content);
 
@@ -105,7 +106,7 @@ namespace System.Net
         public static void PutRaw(this HttpWebRequest httpWebRequest, string content, 
             Action<string> successCallback, Action<Exception> errorCallback)
         {
-            httpWebRequest.Method = HttpMethods.Put;
+            httpWebRequest.Method = HttpMethod.PUT;
 
             try
             {

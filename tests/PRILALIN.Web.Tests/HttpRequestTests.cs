@@ -1,0 +1,129 @@
+using System;
+using System.Net;
+using Xunit;
+
+namespace PRILALIN.Web.Tests
+{
+    public class HttpRequestTests : IDisposable
+    {
+        private readonly TestServer _server = new TestServer();
+
+        public void Dispose()
+        {
+            _server.Dispose();
+        }
+
+        private HttpRequest Create(String contentType)
+        {
+            return new HttpRequestFactory(_server.BaseUri, contentType).Create("items");
+        }
+
+        [Fact]
+        public void FactoryComposesRequestsAgainstItsBase()
+        {
+            var noSlash = new HttpRequestFactory("http://localhost/api", HttpContentType.JSON);
+            var slash = new HttpRequestFactory("http://localhost/api/", HttpContentType.XML);
+
+            Assert.Equal("http://localhost/api/items", noSlash.Create("items").Raw.RequestUri.ToString());
+            Assert.Equal("http://localhost/api/items", noSlash.Create("/items").Raw.RequestUri.ToString());
+            Assert.Equal("http://localhost/api/items", slash.Create("items").Raw.RequestUri.ToString());
+            Assert.Equal("http://localhost/api", noSlash.Create("").Raw.RequestUri.ToString());
+            Assert.Equal("http://localhost/other?q=1", noSlash.CreateWith("http://localhost/other?q=1").Raw.RequestUri.ToString());
+            Assert.Equal("http://localhost/api/items/7", slash.CreateWithSegments("items", "7").Raw.RequestUri.ToString());
+            Assert.Equal(HttpContentType.JSON, noSlash.Create("items").Raw.ContentType);
+            Assert.Equal(HttpContentType.XML, slash.CreateWith("http://localhost/").Raw.ContentType);
+            Assert.Throws<ArgumentException>(() => new HttpRequestFactory("http://localhost/", ""));
+        }
+
+        [Fact]
+        public void PostSendsJsonAndReadsTheJsonReply()
+        {
+            _server.ContentType = HttpContentType.JSON;
+            _server.Body = "{\"Id\":7,\"Name\":\"seven\"}";
+
+            var created = Create(HttpContentType.JSON).Post<Item, Item>(new Item { Name = "seven" });
+
+            Assert.Equal(7, created.Id);
+            Assert.Equal("seven", created.Name);
+            Assert.Equal(new[] { "POST", "/items", HttpContentType.JSON, "{\"Id\":0,\"Name\":\"seven\"}" }, _server.Received[0]);
+        }
+
+        [Fact]
+        public void GetReadsADataContractXmlReply()
+        {
+            _server.ContentType = HttpContentType.XML;
+            _server.Body = "<Item><Id>7</Id><Name>seven</Name></Item>";
+
+            var item = Create(HttpContentType.XML).Get<Item>();
+
+            Assert.Equal("seven", item.Name);
+            Assert.Equal("GET", _server.Received[0][0]);
+        }
+
+        [Fact]
+        public void PutSendsPlainTextAndDeleteSendsNoBody()
+        {
+            Create(HttpContentType.Text).Put("plain words");
+            Create(HttpContentType.Text).Delete();
+
+            Assert.Equal(new[] { "PUT", "/items", HttpContentType.Text, "plain words" }, _server.Received[0]);
+            Assert.Equal(new[] { "DELETE", "/items", HttpContentType.Text, "" }, _server.Received[1]);
+        }
+
+        [Fact]
+        public void CallbacksGetTheReplyOrTheError()
+        {
+            _server.ContentType = HttpContentType.JSON;
+            _server.Body = "{\"Id\":7,\"Name\":\"seven\"}";
+            var item = new Item { Name = "seven" };
+
+            Assert.Equal("seven", ((Item)TestServer.Callback<Item>((ok, error) => Create(HttpContentType.JSON).Get(ok, error))).Name);
+            Assert.Equal(7, ((Item)TestServer.Callback<Item>((ok, error) => Create(HttpContentType.JSON).Post(item, ok, error))).Id);
+            Assert.Equal(7, ((Item)TestServer.Callback<Item>((ok, error) => Create(HttpContentType.JSON).Put(item, ok, error))).Id);
+            Assert.Equal(7, ((Item)TestServer.Callback<Item>((ok, error) => Create(HttpContentType.JSON).Delete(ok, error))).Id);
+            Assert.Equal(new[] { "GET", "POST", "PUT", "DELETE" }, Array.ConvertAll(_server.Received, received => received[0]));
+            Assert.Equal("{\"Id\":0,\"Name\":\"seven\"}", _server.Received[2][3]);
+
+            _server.Status = 500;
+            Assert.IsType<WebException>(TestServer.Callback<Item>((ok, error) => Create(HttpContentType.JSON).Get(ok, error)));
+        }
+
+        [Fact]
+        public void RawRequestsSendAndReadStrings()
+        {
+            _server.Body = "raw reply";
+
+            Assert.Equal("raw reply", Create(HttpContentType.Text).Raw.GetRaw());
+            Create(HttpContentType.Text).Raw.PostRaw("posted");
+            Create(HttpContentType.Text).Raw.PutRaw("put");
+
+            Assert.Equal("raw reply", TestServer.Callback<String>((ok, error) => Create(HttpContentType.Text).Raw.GetRaw(ok, error)));
+            Assert.Equal("raw reply", TestServer.Callback<String>((ok, error) => Create(HttpContentType.Text).Raw.PostRaw("posted later", ok, error)));
+            Assert.Equal("raw reply", TestServer.Callback<String>((ok, error) => Create(HttpContentType.Text).Raw.PutRaw("put later", ok, error)));
+            Assert.Equal(new[] { "GET:", "POST:posted", "PUT:put", "GET:", "POST:posted later", "PUT:put later" },
+                Array.ConvertAll(_server.Received, received => received[0] + ":" + received[3]));
+        }
+
+        [Fact]
+        public void StatusesOutsideSuccessThrow()
+        {
+            _server.Status = 404;
+            Assert.Throws<WebException>(() => Create(HttpContentType.JSON).Get<Item>());
+
+            _server.Status = 204;
+            Assert.Equal("Request failed", Assert.Throws<WebException>(() => Create(HttpContentType.JSON).Delete()).Message);
+        }
+
+        [Fact]
+        public void RepliesAreReadByTheirContentType()
+        {
+            _server.ContentType = "application/octet-stream";
+            _server.Body = "bytes";
+            Assert.Throws<NotSupportedException>(() => Create(HttpContentType.JSON).Get<Item>());
+
+            _server.ContentType = HttpContentType.JSON;
+            _server.Body = "";
+            Assert.Null(Create(HttpContentType.JSON).Get<Item>());
+        }
+    }
+}
