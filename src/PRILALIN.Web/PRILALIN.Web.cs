@@ -131,7 +131,11 @@ namespace PRILALIN.Web.Caches
                 try
                 {
                     var request = Get(filePath);
-                    request.Send<Object>(null, null);
+                    using (var response = request.Raw.Send())
+                    {
+                        response.EnsureSuccess();
+                    }
+                    DeleteFile(filePath);
                 }
                 catch (Exception ex)
                 {
