@@ -282,6 +282,7 @@ namespace PRILALIN.Web
             }
             else
             {
+                response.Close();
                 throw new NotSupportedException("Unsupported ContentType for deserializing");
             }
 
@@ -462,6 +463,7 @@ namespace PRILALIN.Web
         {
             if (response.ContentLength < 1)
             {
+                response.Close();
                 return default(TResult);
             }
             else

@@ -115,15 +115,24 @@ namespace PRILALIN.Web.Tests
         }
 
         [Fact]
-        public void RepliesAreReadByTheirContentType()
+        public void RepliesWithAnUnknownTypeOrNoBodyAreClosed()
         {
             _server.ContentType = "application/octet-stream";
             _server.Body = "bytes";
-            Assert.Throws<NotSupportedException>(() => Create(HttpContentType.JSON).Get<Item>());
+            for (var i = 0; i < 3; i++)
+            {
+                var request = Create(HttpContentType.JSON);
+                request.Raw.Timeout = 20000;
+                Assert.Throws<NotSupportedException>(() => request.Get<Item>());
+            }
 
             _server.ContentType = HttpContentType.JSON;
             _server.Body = "";
-            Assert.Null(Create(HttpContentType.JSON).Get<Item>());
+            for (var i = 0; i < 3; i++)
+            {
+                Assert.Null(TestServer.Callback<Item>((ok, error) => Create(HttpContentType.JSON).Delete(ok, error)));
+                Assert.Null(TestServer.Callback<String>((ok, error) => Create(HttpContentType.JSON).Raw.GetRaw(ok, error)));
+            }
         }
     }
 }

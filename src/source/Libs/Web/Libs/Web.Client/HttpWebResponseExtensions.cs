@@ -8,7 +8,10 @@ namespace System.Net
         public static string Content(this HttpWebResponse response)
         {
             if (response.ContentLength < 1)
+            {
+                response.Close();
                 return null;
+            }
 
             using (Stream stream = response.GetResponseStream())
             {
