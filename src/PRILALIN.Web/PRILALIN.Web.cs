@@ -461,7 +461,7 @@ namespace PRILALIN.Web
 
         public TResult Response<TResult>(HttpWebResponse response)
         {
-            if (response.ContentLength < 1)
+            if (response.ContentLength == 0 || response.StatusCode == HttpStatusCode.NoContent)
             {
                 response.Close();
                 return default(TResult);
@@ -498,6 +498,10 @@ namespace PRILALIN.Web
                     {
                         successCallback(Response<TResult>(response));
                     }
+                    else
+                    {
+                        response.Close();
+                    }
                 }
                 catch (NotSupportedException ex)
                 {
@@ -506,7 +510,7 @@ namespace PRILALIN.Web
                         errorCallback(ex);
                     }
                 }
-                catch (WebException ex)
+                catch (Exception ex)
                 {
                     if (errorCallback != null)
                     {
@@ -749,7 +753,7 @@ namespace PRILALIN.Web
 
         public virtual HttpRequest CreateWithSegments(params String[] segments)
         {
-            var request = (HttpWebRequest)WebRequest.Create(_baseUri + String.Join("/", segments));
+            var request = (HttpWebRequest)WebRequest.Create(ComposeUri(String.Join("/", segments)));
             request.ContentType = _contentType;
             return new HttpRequest(request, _deserializer, _serializer);
         }

@@ -30,6 +30,7 @@ namespace PRILALIN.Web.Tests
             Assert.Equal("http://localhost/api", noSlash.Create("").Raw.RequestUri.ToString());
             Assert.Equal("http://localhost/other?q=1", noSlash.CreateWith("http://localhost/other?q=1").Raw.RequestUri.ToString());
             Assert.Equal("http://localhost/api/items/7", slash.CreateWithSegments("items", "7").Raw.RequestUri.ToString());
+            Assert.Equal("http://localhost/api/items/7", noSlash.CreateWithSegments("items", "7").Raw.RequestUri.ToString());
             Assert.Equal(HttpContentType.JSON, noSlash.Create("items").Raw.ContentType);
             Assert.Equal(HttpContentType.XML, slash.CreateWith("http://localhost/").Raw.ContentType);
             Assert.Throws<ArgumentException>(() => new HttpRequestFactory("http://localhost/", ""));
@@ -58,6 +59,9 @@ namespace PRILALIN.Web.Tests
 
             Assert.Equal("seven", item.Name);
             Assert.Equal("GET", _server.Received[0][0]);
+
+            _server.Chunked = true;
+            Assert.Equal("seven", Create(HttpContentType.XML).Get<Item>().Name);
         }
 
         [Fact]
@@ -84,6 +88,12 @@ namespace PRILALIN.Web.Tests
             Assert.Equal(new[] { "GET", "POST", "PUT", "DELETE" }, Array.ConvertAll(_server.Received, received => received[0]));
             Assert.Equal("{\"Id\":0,\"Name\":\"seven\"}", _server.Received[2][3]);
 
+            var thrown = new InvalidOperationException();
+            Assert.Same(thrown, TestServer.Callback<Item>((ok, error) => Create(HttpContentType.JSON).Get<Item>(result => { throw thrown; }, error)));
+
+            _server.Body = "not json";
+            Assert.IsAssignableFrom<Newtonsoft.Json.JsonException>(TestServer.Callback<Item>((ok, error) => Create(HttpContentType.JSON).Get(ok, error)));
+
             _server.Status = 500;
             Assert.IsType<WebException>(TestServer.Callback<Item>((ok, error) => Create(HttpContentType.JSON).Get(ok, error)));
         }
@@ -102,16 +112,24 @@ namespace PRILALIN.Web.Tests
             Assert.Equal("raw reply", TestServer.Callback<String>((ok, error) => Create(HttpContentType.Text).Raw.PutRaw("put later", ok, error)));
             Assert.Equal(new[] { "GET:", "POST:posted", "PUT:put", "GET:", "POST:posted later", "PUT:put later" },
                 Array.ConvertAll(_server.Received, received => received[0] + ":" + received[3]));
+
+            var thrown = new InvalidOperationException();
+            Assert.Same(thrown, TestServer.Callback<String>((ok, error) => Create(HttpContentType.Text).Raw.GetRaw(result => { throw thrown; }, error)));
+
+            _server.Chunked = true;
+            Assert.Equal("raw reply", Create(HttpContentType.Text).Raw.GetRaw());
         }
 
         [Fact]
-        public void StatusesOutsideSuccessThrow()
+        public void StatusesOutside2xxThrow()
         {
             _server.Status = 404;
             Assert.Throws<WebException>(() => Create(HttpContentType.JSON).Get<Item>());
 
             _server.Status = 204;
-            Assert.Equal("Request failed", Assert.Throws<WebException>(() => Create(HttpContentType.JSON).Delete()).Message);
+            Create(HttpContentType.Text).Put("plain words");
+            Create(HttpContentType.JSON).Delete();
+            Assert.Null(Create(HttpContentType.Text).Raw.GetRaw());
         }
 
         [Fact]
@@ -132,7 +150,12 @@ namespace PRILALIN.Web.Tests
             {
                 Assert.Null(TestServer.Callback<Item>((ok, error) => Create(HttpContentType.JSON).Delete(ok, error)));
                 Assert.Null(TestServer.Callback<String>((ok, error) => Create(HttpContentType.JSON).Raw.GetRaw(ok, error)));
+                Create(HttpContentType.JSON).Get<Item>(null, null);
+                Create(HttpContentType.JSON).Raw.GetRaw(null, null);
             }
+            var last = Create(HttpContentType.JSON);
+            last.Raw.Timeout = 20000;
+            Assert.Null(last.Get<Item>());
         }
     }
 }

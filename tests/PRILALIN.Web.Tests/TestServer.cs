@@ -23,6 +23,7 @@ namespace PRILALIN.Web.Tests
         public int Status = 200;
         public String ContentType;
         public String Body = String.Empty;
+        public bool Chunked;
 
         public TestServer()
         {
@@ -81,7 +82,10 @@ namespace PRILALIN.Web.Tests
                 var body = Encoding.UTF8.GetBytes(Body);
                 context.Response.StatusCode = Status;
                 context.Response.ContentType = ContentType;
-                context.Response.ContentLength64 = body.Length;
+                if (!Chunked)
+                {
+                    context.Response.ContentLength64 = body.Length;
+                }
                 context.Response.OutputStream.Write(body, 0, body.Length);
                 context.Response.Close();
             }

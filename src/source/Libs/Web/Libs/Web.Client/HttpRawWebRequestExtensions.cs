@@ -28,12 +28,14 @@ namespace System.Net
             {
                 try
                 {
-                    var response = (HttpWebResponse)httpWebRequest.EndGetResponse(ar);
-                    response.EnsureSuccess();
-                    if (successCallback != null)
-                        successCallback(response.Content());
+                    using (var response = (HttpWebResponse)httpWebRequest.EndGetResponse(ar))
+                    {
+                        response.EnsureSuccess();
+                        if (successCallback != null)
+                            successCallback(response.Content());
+                    }
                 }
-                catch (WebException ex)
+                catch (Exception ex)
                 {
                     if (errorCallback != null)
                         errorCallback(ex);

@@ -7,7 +7,7 @@ namespace System.Net
     {
         public static string Content(this HttpWebResponse response)
         {
-            if (response.ContentLength < 1)
+            if (response.ContentLength == 0 || response.StatusCode == HttpStatusCode.NoContent)
             {
                 response.Close();
                 return null;
@@ -25,9 +25,7 @@ namespace System.Net
         
         public static bool IsSuccessful(this HttpWebResponse response)
         {
-            return response.StatusCode == HttpStatusCode.OK ||
-                response.StatusCode == HttpStatusCode.Created ||
-                response.StatusCode == HttpStatusCode.Accepted;
+            return (int)response.StatusCode >= 200 && (int)response.StatusCode < 300;
         }
 
         public static void EnsureSuccess(this HttpWebResponse response)
