@@ -233,7 +233,7 @@ namespace PRILALIN.Web
         {
             T result;
 
-            if (response.ContentType == "text/xml; charset=utf-8")
+            if (response.ContentType == HttpContentType.XML)
             {
                 var deserializer = new DataContractSerializer(typeof(T));
                 using (var stream = response.GetResponseStream())
@@ -246,7 +246,7 @@ namespace PRILALIN.Web
                     result = (T)deserializer.ReadObject(stream);
                 }
             }
-            else if (response.ContentType == "application/json; charset=utf-8")
+            else if (response.ContentType == HttpContentType.JSON)
             {
                 var deserializer = new JsonSerializer();
                 using (var stream = response.GetResponseStream())
@@ -265,7 +265,7 @@ namespace PRILALIN.Web
                     }
                 }
             }
-            else if (response.ContentType == "text/plain; charset=utf-8")
+            else if (response.ContentType == HttpContentType.Text)
             {
                 using (var stream = response.GetResponseStream())
                 {
@@ -297,13 +297,13 @@ namespace PRILALIN.Web
     {
         public virtual void Execute<T>(StreamWriter writer, String contentType, T content)
         {
-            if (contentType == "text/xml; charset=utf-8")
+            if (contentType == HttpContentType.XML)
             {
                 var serializer = new DataContractSerializer(typeof(T));
 
                 serializer.WriteObject(writer.BaseStream, content);
             }
-            else if (contentType == "application/json; charset=utf-8")
+            else if (contentType == HttpContentType.JSON)
             {
                 var serializer = new JsonSerializer();
 
@@ -312,7 +312,7 @@ namespace PRILALIN.Web
                     serializer.Serialize(jsonWriter, content);
                 }
             }
-            else if (contentType == "text/plain; charset=utf-8")
+            else if (contentType == HttpContentType.Text)
             {
                 writer.Write(content);
             }
@@ -324,7 +324,7 @@ namespace PRILALIN.Web
 
         public virtual void Execute<T>(HttpWebRequest request, T content)
         {
-            if (request.ContentType == "text/xml; charset=utf-8")
+            if (request.ContentType == HttpContentType.XML)
             {
                 var serializer = new DataContractSerializer(typeof(T));
 
@@ -333,7 +333,7 @@ namespace PRILALIN.Web
                     serializer.WriteObject(stream, content);
                 }
             }
-            else if (request.ContentType == "application/json; charset=utf-8")
+            else if (request.ContentType == HttpContentType.JSON)
             {
                 var serializer = new JsonSerializer();
 
@@ -348,7 +348,7 @@ namespace PRILALIN.Web
                     }
                 }
             }
-            else if (request.ContentType == "text/plain; charset=utf-8")
+            else if (request.ContentType == HttpContentType.Text)
             {
                 using (var stream = request.GetRequestStream())
                 {
