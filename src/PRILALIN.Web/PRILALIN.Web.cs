@@ -36,13 +36,10 @@ namespace PRILALIN.Web.Caches
 
         private String[] GetFiles()
         {
-            string[] files;
             lock (_lockObject)
             {
-                files = Directory.GetFiles(_path);
+                return Directory.GetFiles(_path);
             }
-
-            return files;
         }
 
         private void DeleteFile(String file)
@@ -139,8 +136,8 @@ namespace PRILALIN.Web.Caches
                 }
                 catch (Exception ex)
                 {
-                    var ex2 = ex as WebException;
-                    if (ex2 != null && IsHandlable(ex2))
+                    var webException = ex as WebException;
+                    if (webException != null && IsHandlable(webException))
                     {
                         return;
                     }
