@@ -1,9 +1,6 @@
 using System;
 using System.Text;
 using System.IO;
-using System.Runtime.CompilerServices;
-using System.Diagnostics;
-using System.Collections.Generic;
 using System.Runtime.Serialization;
 using System.Net;
 using Newtonsoft.Json;
