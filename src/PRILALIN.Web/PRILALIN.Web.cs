@@ -497,13 +497,6 @@ namespace PRILALIN.Web
                         response.Close();
                     }
                 }
-                catch (NotSupportedException ex)
-                {
-                    if (errorCallback != null)
-                    {
-                        errorCallback(ex);
-                    }
-                }
                 catch (Exception ex)
                 {
                     if (errorCallback != null)
